@@ -261,13 +261,13 @@ namespace ArcaneMagic
                                     aaad.attacker = affectorAgent;
                                     aaad.isCharmed = true;      
                                     aaad.charmEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                                    aaad.charmedOriginalTeam = affectedAgent.Team;
+                                    aaad.charmedOriginalTeam = nearbyAgent.Team;
                             aaad.charmedNewTeam = affectorAgent.Team;
                                     AffectedAgentsClass.affectedAgents.Add(aaad);
                                 }
                                 else
                                 {
-                                    string welcomeString = "Target Resists Chamr!";
+                                    string welcomeString = "Target Resists Charm!";
                                     InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                                 }
                             }
