@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using TaleWorlds.CampaignSystem;
@@ -73,9 +72,9 @@ namespace TaleWorlds.MountAndBlade
         public static void Hit(Agent affectorAgent, Agent affectedAgent, int damage)
         {
             affectedAgent.Health -= damage;
-            ItemObject weapon = affectorAgent.WieldedItem;
-            int weaponKind = weapon == null ? -1 : weapon.WeaponKind;
-            foreach (MissionBehaviour missionBehaviour in Mission.Current.MissionBehaviours.ToList())
+            EquipmentIndex wielded = affectorAgent.GetWieldedItemIndex(Agent.HandIndex.MainHand);
+            int weaponKind = wielded == EquipmentIndex.None ? -1 : affectorAgent.Equipment.Items[(int)wielded].WeaponKind;
+            foreach (MissionBehaviour missionBehaviour in Mission.Current.MissionBehaviours)
                 missionBehaviour.OnAgentHit(affectedAgent, affectorAgent, damage, weaponKind, 0);
         }
 
@@ -88,7 +87,7 @@ namespace TaleWorlds.MountAndBlade
                 Mission.Current.CurrentTime += dt;
                 foreach (Agent agent in Mission.Current.Agents)
                     agent.SetMaximumSpeedLimit(-1f, false);
-                foreach (MissionBehaviour missionBehaviour in Mission.Current.MissionBehaviours.ToList())
+                foreach (MissionBehaviour missionBehaviour in Mission.Current.MissionBehaviours)
                     missionBehaviour.OnMissionTick(dt);
             }
             foreach (MBSubModuleBase subModule in _subModules)

@@ -195,8 +195,6 @@ namespace TaleWorlds.MountAndBlade
 
         public EquipmentIndex GetWieldedItemIndex(HandIndex index) => _wieldedItemIndexes[(int)index];
 
-        internal ItemObject WieldedItem => GetWieldedItemIndex(HandIndex.MainHand) == EquipmentIndex.None ? null : Equipment.Items[(int)GetWieldedItemIndex(HandIndex.MainHand)];
-
         public GameEntity GetWeaponEntityFromEquipmentSlot(EquipmentIndex slotIndex) => Equipment.Entities[(int)slotIndex];
 
         /// <summary>Empties the slot; the weapon's entity stays in the world with a SpawnedItemEntity.</summary>
