@@ -104,7 +104,7 @@ namespace ArcaneMagic
             {
                 // If the file cannot be opened, the failure is reported to the console and the
                 // dump is skipped.
-                fileStream = new System.IO.FileStream(errorLogFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+                fileStream = new System.IO.FileStream(errorLogFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 streamWriter = new System.IO.StreamWriter(fileStream);
             }
             catch (Exception e)

@@ -30,6 +30,9 @@ namespace ArcaneMagic
         /// each mission.
         /// </summary>
         private bool _arcaneMagicItemSettingsLoaded = false;
+
+        // One generator for every roll: generators created in the same instant share a seed.
+        private static System.Random _random = new System.Random();
        
         public class MyItems
         {
@@ -118,7 +121,7 @@ namespace ArcaneMagic
                     // nothing.
                     if (power.power == "Web")
                     {
-                        System.Random rnd = new System.Random();
+                        System.Random rnd = _random;
                         var randomNumber = rnd.NextFloat();
                         // The chance is a fraction: 0.25 applies on a roll below 0.25, which is
                         // about one hit in four.
@@ -147,11 +150,12 @@ namespace ArcaneMagic
                         if(power.effectRadius > 0)
                         {
                             // Enemies are found around the struck target's ground position,
-                            // relative to the attacker's team. Each one rolls with the same
-                            // chance.
+                            // relative to the attacker's team. Each one but the struck target,
+                            // which has rolled already, rolls with the same chance.
                             var Agents = Mission.Current.GetNearbyEnemyAgents(affectedAgent.Position.AsVec2, power.effectRadius, affectorAgent.Team);
                             foreach (Agent nearbyAgent in Agents)
                             {
+                                if (nearbyAgent == affectedAgent) continue;
                                 System.Random rnd2 = new System.Random();
                                 var randomNumber2 = rnd.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
@@ -177,7 +181,7 @@ namespace ArcaneMagic
                     }
                     if(power.power == "Fire")
                     {
-                        System.Random rnd = new System.Random();
+                        System.Random rnd = _random;
                         var randomNumber = rnd.NextFloat();
                         // Fire shows no message on success. Its damage message appears when the
                         // burn ends.
@@ -202,6 +206,7 @@ namespace ArcaneMagic
                             var Agents = Mission.Current.GetNearbyEnemyAgents(affectedAgent.Position.AsVec2, power.effectRadius, affectorAgent.Team);
                             foreach (Agent nearbyAgent in Agents)
                             {
+                                if (nearbyAgent == affectedAgent) continue;
                                 System.Random rnd2 = new System.Random();
                                 var randomNumber2 = rnd.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
@@ -221,7 +226,7 @@ namespace ArcaneMagic
                     }
                     if (power.power == "Charm")
                     {
-                        System.Random rnd = new System.Random();
+                        System.Random rnd = _random;
                         var randomNumber = rnd.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
@@ -249,6 +254,7 @@ namespace ArcaneMagic
                             var Agents = Mission.Current.GetNearbyEnemyAgents(affectedAgent.Position.AsVec2, power.effectRadius, affectorAgent.Team);
                             foreach (Agent nearbyAgent in Agents)
                             {
+                                if (nearbyAgent == affectedAgent) continue;
                                 System.Random rnd2 = new System.Random();
                                 var randomNumber2 = rnd.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
@@ -275,7 +281,7 @@ namespace ArcaneMagic
                     }
                     if(power.power == "Slow")
                     {
-                        System.Random rnd = new System.Random();
+                        System.Random rnd = _random;
                         var randomNumber = rnd.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
@@ -302,6 +308,7 @@ namespace ArcaneMagic
                             var Agents = Mission.Current.GetNearbyEnemyAgents(affectedAgent.Position.AsVec2, power.effectRadius, affectorAgent.Team);
                             foreach (Agent nearbyAgent in Agents)
                             {
+                                if (nearbyAgent == affectedAgent) continue;
                                 System.Random rnd2 = new System.Random();
                                 var randomNumber2 = rnd.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
@@ -327,7 +334,7 @@ namespace ArcaneMagic
                     }
                     if (power.power == "Fear")
                     {
-                        System.Random rnd = new System.Random();
+                        System.Random rnd = _random;
                         var randomNumber = rnd.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
@@ -353,6 +360,7 @@ namespace ArcaneMagic
                             var Agents = Mission.Current.GetNearbyEnemyAgents(affectedAgent.Position.AsVec2, power.effectRadius, affectorAgent.Team);
                             foreach (Agent nearbyAgent in Agents)
                             {
+                                if (nearbyAgent == affectedAgent) continue;
                                 System.Random rnd2 = new System.Random();
                                 var randomNumber2 = rnd.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)

@@ -159,8 +159,8 @@ namespace ArcaneMagic
                         // health.
                         float damage = affectedAgent.fireDurationInSeconds * affectedAgent.fireDPS;
                         affectedAgent.agent.Health = affectedAgent.agent.Health - damage;
-                        // Die is called only once health is below zero.
-                        if (affectedAgent.agent.Health < 0)
+                        // Die is called once health is zero or below.
+                        if (affectedAgent.agent.Health <= 0)
                         {
                             affectedAgent.agent.Die(new Blow(), Agent.KillInfo.Invalid);
                         }
@@ -191,6 +191,7 @@ namespace ArcaneMagic
                     else //Webbing has ended
                     {
                         affectedAgent.isWebbed = false;
+                        affectedAgent.agent.SetMaximumSpeedLimit(-1f, false);
                         AffectedAgentsClass.affectedAgents.Remove(affectedAgent);
                         if(affectedAgent.webbedBuffParticleData != null)
                         {
@@ -214,6 +215,7 @@ namespace ArcaneMagic
                     else //Slow has ended
                     {
                         affectedAgent.isSlowed = false;
+                        affectedAgent.agent.SetMaximumSpeedLimit(-1f, false);
                         AffectedAgentsClass.affectedAgents.Remove(affectedAgent);
                         if(affectedAgent.slowedBuffParticleData != null)
                         {

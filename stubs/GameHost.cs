@@ -78,15 +78,12 @@ namespace TaleWorlds.MountAndBlade
                 missionBehaviour.OnAgentHit(affectedAgent, affectorAgent, damage, weaponKind, 0);
         }
 
-        /// <summary>Advances the mission clock and lifts last frame's speed limits, then ticks every
-        /// mission behaviour and every sub-module.</summary>
+        /// <summary>Advances the mission clock, then ticks every mission behaviour and every sub-module.</summary>
         public static void Tick(float dt)
         {
             if (Mission.Current != null)
             {
                 Mission.Current.CurrentTime += dt;
-                foreach (Agent agent in Mission.Current.Agents)
-                    agent.SetMaximumSpeedLimit(-1f, false);
                 foreach (MissionBehaviour missionBehaviour in Mission.Current.MissionBehaviours)
                     missionBehaviour.OnMissionTick(dt);
             }

@@ -159,7 +159,7 @@ namespace TaleWorlds.MountAndBlade
         public bool IsMount { get; }
         public Vec3 Position { get; }
         public Team Team { get; private set; }
-        /// <summary>-1 for none. A limit holds for the frame in which it is set.</summary>
+        /// <summary>-1 for none. A limit holds until it is set again.</summary>
         public float MaximumSpeedLimit { get; private set; } = -1f;
         public bool IsRetreating { get; private set; }
         public MBAgentVisuals AgentVisuals { get; } = new MBAgentVisuals();

@@ -163,8 +163,7 @@ namespace ArcaneMagic.Tests
             GameHost.SpawnAgent("Friend", _players, 2f, 0f);
             GameHost.Hit(player, target, 0);
 
-            // The struck target is one of the enemies near it, so it rolls a second time.
-            Assert.Equal(new[] { target, target, near }, Affected);
+            Assert.Equal(new[] { target, near }, Affected);
         }
 
         [Fact]
