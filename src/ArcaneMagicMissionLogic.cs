@@ -99,7 +99,6 @@ namespace ArcaneMagic
         /// </summary>
         public override void OnAgentHit(Agent affectedAgent, Agent affectorAgent, int damage, int weaponKind, int currentWeaponUsageIndex)
         {
-            bool isMount = affectedAgent.IsMount;
             ItemObject itemObj = null;
             try
             {
@@ -121,8 +120,7 @@ namespace ArcaneMagic
                     // nothing.
                     if (power.power == "Web")
                     {
-                        System.Random rnd = _random;
-                        var randomNumber = rnd.NextFloat();
+                        var randomNumber = _random.NextFloat();
                         // The chance is a fraction: 0.25 applies on a roll below 0.25, which is
                         // about one hit in four.
                         if(randomNumber < power.baseChanceOfApplication)
@@ -156,8 +154,7 @@ namespace ArcaneMagic
                             foreach (Agent nearbyAgent in Agents)
                             {
                                 if (nearbyAgent == affectedAgent) continue;
-                                System.Random rnd2 = new System.Random();
-                                var randomNumber2 = rnd.NextFloat();
+                                var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
                                     string welcomeString = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
@@ -181,8 +178,7 @@ namespace ArcaneMagic
                     }
                     if(power.power == "Fire")
                     {
-                        System.Random rnd = _random;
-                        var randomNumber = rnd.NextFloat();
+                        var randomNumber = _random.NextFloat();
                         // Fire shows no message on success. Its damage message appears when the
                         // burn ends.
                         if(randomNumber < power.baseChanceOfApplication)
@@ -207,8 +203,7 @@ namespace ArcaneMagic
                             foreach (Agent nearbyAgent in Agents)
                             {
                                 if (nearbyAgent == affectedAgent) continue;
-                                System.Random rnd2 = new System.Random();
-                                var randomNumber2 = rnd.NextFloat();
+                                var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
                                     AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
@@ -226,8 +221,7 @@ namespace ArcaneMagic
                     }
                     if (power.power == "Charm")
                     {
-                        System.Random rnd = _random;
-                        var randomNumber = rnd.NextFloat();
+                        var randomNumber = _random.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
                             string welcomeString = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
@@ -255,8 +249,7 @@ namespace ArcaneMagic
                             foreach (Agent nearbyAgent in Agents)
                             {
                                 if (nearbyAgent == affectedAgent) continue;
-                                System.Random rnd2 = new System.Random();
-                                var randomNumber2 = rnd.NextFloat();
+                                var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
                                     string welcomeString = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
@@ -281,8 +274,7 @@ namespace ArcaneMagic
                     }
                     if(power.power == "Slow")
                     {
-                        System.Random rnd = _random;
-                        var randomNumber = rnd.NextFloat();
+                        var randomNumber = _random.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
                             // effectMagnitude is shown as a percentage, so 0.4 prints as 40%.
@@ -309,8 +301,7 @@ namespace ArcaneMagic
                             foreach (Agent nearbyAgent in Agents)
                             {
                                 if (nearbyAgent == affectedAgent) continue;
-                                System.Random rnd2 = new System.Random();
-                                var randomNumber2 = rnd.NextFloat();
+                                var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
                                     string welcomeString = "Slowed for " + power.effectDuration.ToString() + " Seconds!";
@@ -334,8 +325,7 @@ namespace ArcaneMagic
                     }
                     if (power.power == "Fear")
                     {
-                        System.Random rnd = _random;
-                        var randomNumber = rnd.NextFloat();
+                        var randomNumber = _random.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
                             string welcomeString = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
@@ -361,8 +351,7 @@ namespace ArcaneMagic
                             foreach (Agent nearbyAgent in Agents)
                             {
                                 if (nearbyAgent == affectedAgent) continue;
-                                System.Random rnd2 = new System.Random();
-                                var randomNumber2 = rnd.NextFloat();
+                                var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
                                     string welcomeString = "Afraid for " + power.effectDuration.ToString() + " Seconds!";

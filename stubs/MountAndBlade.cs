@@ -156,7 +156,6 @@ namespace TaleWorlds.MountAndBlade
 
         public string Name { get; }
         public float Health { get; set; }
-        public bool IsMount { get; }
         public Vec3 Position { get; }
         public Team Team { get; private set; }
         /// <summary>-1 for none. A limit holds until it is set again.</summary>
