@@ -128,16 +128,16 @@ namespace ArcaneMagic
                             string welcomeString = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
                             InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                            AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                            abaad.agent = affectedAgent;
-                            abaad.attacker = affectorAgent;
-                            abaad.isWebbed = true;
+                            AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                            agentEffects.agent = affectedAgent;
+                            agentEffects.attacker = affectorAgent;
+                            agentEffects.isWebbed = true;
                             // Only an end time is stored. The tick keeps the speed limit near zero
                             // until that time passes.
-                            abaad.webbedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                            agentEffects.webbedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
                             // Each success adds a separate entry, so a target hit twice carries
                             // two web entries that run out independently.
-                            AffectedAgentsClass.affectedAgents.Add(abaad);
+                            AffectedAgentsClass.affectedAgents.Add(agentEffects);
                         }
                         else
                         {
@@ -160,13 +160,13 @@ namespace ArcaneMagic
                                     string welcomeString = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
                                     InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                                    AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                                    abaad.agent = nearbyAgent;
-                                    abaad.attacker = affectorAgent;
-                                    abaad.isWebbed = true;
+                                    AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                                    agentEffects.agent = nearbyAgent;
+                                    agentEffects.attacker = affectorAgent;
+                                    agentEffects.isWebbed = true;
 
-                                    abaad.webbedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                                    AffectedAgentsClass.affectedAgents.Add(abaad);
+                                    agentEffects.webbedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                                    AffectedAgentsClass.affectedAgents.Add(agentEffects);
                                 }
                                 else
                                 {
@@ -183,18 +183,18 @@ namespace ArcaneMagic
                         // burn ends.
                         if(randomNumber < power.baseChanceOfApplication)
                         {
-                            AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                            abaad.agent = affectedAgent;
-                            abaad.attacker = affectorAgent;
-                            abaad.isOnFire = true;
-                            abaad.fireDurationInSeconds = power.effectDuration;
-                            abaad.fireEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                            abaad.fireStartTime = MissionTime.Now;
+                            AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                            agentEffects.agent = affectedAgent;
+                            agentEffects.attacker = affectorAgent;
+                            agentEffects.isOnFire = true;
+                            agentEffects.fireDurationInSeconds = power.effectDuration;
+                            agentEffects.fireEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                            agentEffects.fireStartTime = MissionTime.Now;
                             // Stored per second. The tick deals effectMagnitude times
                             // effectDuration at once when the fire ends; for example, 4 DPS for 5
                             // seconds removes 20 health.
-                            abaad.fireDPS = power.effectMagnitude;
-                            AffectedAgentsClass.affectedAgents.Add(abaad);
+                            agentEffects.fireDPS = power.effectMagnitude;
+                            AffectedAgentsClass.affectedAgents.Add(agentEffects);
 
                         }
                         if(power.effectRadius > 0)
@@ -206,15 +206,15 @@ namespace ArcaneMagic
                                 var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
-                                    AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                                    abaad.agent = nearbyAgent;
-                                    abaad.attacker = affectorAgent;
-                                    abaad.isOnFire = true;
-                                    abaad.fireDurationInSeconds = power.effectDuration;
-                                    abaad.fireStartTime = MissionTime.Now;
-                                    abaad.fireEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                                    abaad.fireDPS = power.effectMagnitude;
-                                    AffectedAgentsClass.affectedAgents.Add(abaad);
+                                    AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                                    agentEffects.agent = nearbyAgent;
+                                    agentEffects.attacker = affectorAgent;
+                                    agentEffects.isOnFire = true;
+                                    agentEffects.fireDurationInSeconds = power.effectDuration;
+                                    agentEffects.fireStartTime = MissionTime.Now;
+                                    agentEffects.fireEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                                    agentEffects.fireDPS = power.effectMagnitude;
+                                    AffectedAgentsClass.affectedAgents.Add(agentEffects);
                                 }
                             }
                         }
@@ -227,16 +227,16 @@ namespace ArcaneMagic
                             string welcomeString = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
                             InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                            AgentEffectsMagnitudesAndDurations aaad = new AgentEffectsMagnitudesAndDurations();
-                            aaad.agent = affectedAgent;
-                            aaad.attacker = affectorAgent;
-                            aaad.isCharmed = true;      
-                            aaad.charmEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                            AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                            agentEffects.agent = affectedAgent;
+                            agentEffects.attacker = affectorAgent;
+                            agentEffects.isCharmed = true;      
+                            agentEffects.charmEndTime = MissionTime.SecondsFromNow(power.effectDuration);
                             // Both teams are kept so the tick can hold the agent on the attacker's
                             // team and hand it back when the charm ends.
-                            aaad.charmedOriginalTeam = affectedAgent.Team;
-                            aaad.charmedNewTeam = affectorAgent.Team;
-                            AffectedAgentsClass.affectedAgents.Add(aaad);
+                            agentEffects.charmedOriginalTeam = affectedAgent.Team;
+                            agentEffects.charmedNewTeam = affectorAgent.Team;
+                            AffectedAgentsClass.affectedAgents.Add(agentEffects);
                         }
                         else
                         {
@@ -255,14 +255,14 @@ namespace ArcaneMagic
                                     string welcomeString = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
                                     InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                                    AgentEffectsMagnitudesAndDurations aaad = new AgentEffectsMagnitudesAndDurations();
-                                    aaad.agent = nearbyAgent;
-                                    aaad.attacker = affectorAgent;
-                                    aaad.isCharmed = true;      
-                                    aaad.charmEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                                    aaad.charmedOriginalTeam = nearbyAgent.Team;
-                            aaad.charmedNewTeam = affectorAgent.Team;
-                                    AffectedAgentsClass.affectedAgents.Add(aaad);
+                                    AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                                    agentEffects.agent = nearbyAgent;
+                                    agentEffects.attacker = affectorAgent;
+                                    agentEffects.isCharmed = true;      
+                                    agentEffects.charmEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                                    agentEffects.charmedOriginalTeam = nearbyAgent.Team;
+                            agentEffects.charmedNewTeam = affectorAgent.Team;
+                                    AffectedAgentsClass.affectedAgents.Add(agentEffects);
                                 }
                                 else
                                 {
@@ -281,14 +281,14 @@ namespace ArcaneMagic
                             string welcomeString = "Slowed to " + string.Format("{0:0%}", power.effectMagnitude) + " for " + power.effectDuration.ToString() + " Seconds!";
                             InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                            AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                            abaad.agent = affectedAgent;
-                            abaad.attacker = affectorAgent;
-                            abaad.isSlowed = true;      
+                            AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                            agentEffects.agent = affectedAgent;
+                            agentEffects.attacker = affectorAgent;
+                            agentEffects.isSlowed = true;      
                             // Passed to SetMaximumSpeedLimit on every tick until slowedEndTime.
-                            abaad.slowedToMultiplier = power.effectMagnitude;
-                            abaad.slowedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                            AffectedAgentsClass.affectedAgents.Add(abaad);
+                            agentEffects.slowedToMultiplier = power.effectMagnitude;
+                            agentEffects.slowedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                            AffectedAgentsClass.affectedAgents.Add(agentEffects);
                         }
                         else
                         {
@@ -307,13 +307,13 @@ namespace ArcaneMagic
                                     string welcomeString = "Slowed for " + power.effectDuration.ToString() + " Seconds!";
                                     InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                                    AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                                    abaad.agent = nearbyAgent;
-                                    abaad.attacker = affectorAgent;
-                                    abaad.isSlowed = true;      
-                                    abaad.slowedToMultiplier = power.effectMagnitude;
-                                    abaad.slowedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                                    AffectedAgentsClass.affectedAgents.Add(abaad);
+                                    AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                                    agentEffects.agent = nearbyAgent;
+                                    agentEffects.attacker = affectorAgent;
+                                    agentEffects.isSlowed = true;      
+                                    agentEffects.slowedToMultiplier = power.effectMagnitude;
+                                    agentEffects.slowedEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                                    AffectedAgentsClass.affectedAgents.Add(agentEffects);
                                 }
                                 else
                                 {
@@ -331,14 +331,14 @@ namespace ArcaneMagic
                             string welcomeString = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
                             InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                            AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                            abaad.agent = affectedAgent;
-                            abaad.attacker = affectorAgent;
+                            AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                            agentEffects.agent = affectedAgent;
+                            agentEffects.attacker = affectorAgent;
                             // Fear is carried by the retreat flag. The tick orders a retreat every
                             // frame and stops the morale retreat when the time runs out.
-                            abaad.isRetreating = true;      
-                            abaad.retreatingEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                            AffectedAgentsClass.affectedAgents.Add(abaad);
+                            agentEffects.isRetreating = true;      
+                            agentEffects.retreatingEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                            AffectedAgentsClass.affectedAgents.Add(agentEffects);
                         }
                         else
                         {
@@ -357,12 +357,12 @@ namespace ArcaneMagic
                                     string welcomeString = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
                                     InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
-                                    AgentEffectsMagnitudesAndDurations abaad = new AgentEffectsMagnitudesAndDurations();
-                                    abaad.agent = nearbyAgent;
-                                    abaad.attacker = affectorAgent;
-                                    abaad.isRetreating = true;      
-                                    abaad.retreatingEndTime = MissionTime.SecondsFromNow(power.effectDuration);
-                                    AffectedAgentsClass.affectedAgents.Add(abaad);
+                                    AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
+                                    agentEffects.agent = nearbyAgent;
+                                    agentEffects.attacker = affectorAgent;
+                                    agentEffects.isRetreating = true;      
+                                    agentEffects.retreatingEndTime = MissionTime.SecondsFromNow(power.effectDuration);
+                                    AffectedAgentsClass.affectedAgents.Add(agentEffects);
                                 }
                                 else
                                 {
