@@ -125,8 +125,8 @@ namespace ArcaneMagic
                         // about one hit in four.
                         if(randomNumber < power.baseChanceOfApplication)
                         {
-                            string welcomeString = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                            string message = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                             AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                             agentEffects.agent = affectedAgent;
@@ -141,8 +141,8 @@ namespace ArcaneMagic
                         }
                         else
                         {
-                            string welcomeString = "Target Resists Web!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                            string message = "Target Resists Web!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                         }
                         // A radius of zero or less limits the effect to the struck target.
                         if(power.effectRadius > 0)
@@ -157,8 +157,8 @@ namespace ArcaneMagic
                                 var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
-                                    string welcomeString = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                                    string message = "Webbed for " + power.effectDuration.ToString() + " Seconds!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                                     AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                                     agentEffects.agent = nearbyAgent;
@@ -170,8 +170,8 @@ namespace ArcaneMagic
                                 }
                                 else
                                 {
-                                    string welcomeString = "Target Resists Web!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                                    string message = "Target Resists Web!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                                 }
                             }
                         }
@@ -224,8 +224,8 @@ namespace ArcaneMagic
                         var randomNumber = _random.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
-                            string welcomeString = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                            string message = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                             AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                             agentEffects.agent = affectedAgent;
@@ -240,8 +240,8 @@ namespace ArcaneMagic
                         }
                         else
                         {
-                            string welcomeString = "Target Resists Charm!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                            string message = "Target Resists Charm!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                         }
                         if(power.effectRadius > 0)
                         {
@@ -252,8 +252,8 @@ namespace ArcaneMagic
                                 var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
-                                    string welcomeString = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                                    string message = "Charmed for " + power.effectDuration.ToString() + " Seconds!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                                     AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                                     agentEffects.agent = nearbyAgent;
@@ -266,8 +266,8 @@ namespace ArcaneMagic
                                 }
                                 else
                                 {
-                                    string welcomeString = "Target Resists Charm!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                                    string message = "Target Resists Charm!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                                 }
                             }
                         }
@@ -278,8 +278,8 @@ namespace ArcaneMagic
                         if(randomNumber < power.baseChanceOfApplication)
                         {
                             // effectMagnitude is shown as a percentage, so 0.4 prints as 40%.
-                            string welcomeString = "Slowed to " + string.Format("{0:0%}", power.effectMagnitude) + " for " + power.effectDuration.ToString() + " Seconds!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                            string message = "Slowed to " + string.Format("{0:0%}", power.effectMagnitude) + " for " + power.effectDuration.ToString() + " Seconds!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                             AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                             agentEffects.agent = affectedAgent;
@@ -292,8 +292,8 @@ namespace ArcaneMagic
                         }
                         else
                         {
-                            string welcomeString = "Target Resists Slow!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                            string message = "Target Resists Slow!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                         }
                         if(power.effectRadius > 0)
                         {
@@ -304,8 +304,8 @@ namespace ArcaneMagic
                                 var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
-                                    string welcomeString = "Slowed for " + power.effectDuration.ToString() + " Seconds!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                                    string message = "Slowed for " + power.effectDuration.ToString() + " Seconds!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                                     AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                                     agentEffects.agent = nearbyAgent;
@@ -317,8 +317,8 @@ namespace ArcaneMagic
                                 }
                                 else
                                 {
-                                    string welcomeString = "Target Resists Slow!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                                    string message = "Target Resists Slow!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                                 }
                             }
                         }
@@ -328,8 +328,8 @@ namespace ArcaneMagic
                         var randomNumber = _random.NextFloat();
                         if(randomNumber < power.baseChanceOfApplication)
                         {
-                            string welcomeString = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                            string message = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                             AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                             agentEffects.agent = affectedAgent;
@@ -342,8 +342,8 @@ namespace ArcaneMagic
                         }
                         else
                         {
-                            string welcomeString = "Target Resists Fear!";
-                            InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                            string message = "Target Resists Fear!";
+                            InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                         }
                         if(power.effectRadius > 0)
                         {
@@ -354,8 +354,8 @@ namespace ArcaneMagic
                                 var randomNumber2 = _random.NextFloat();
                                 if (randomNumber2 < power.baseChanceOfApplication)
                                 {
-                                    string welcomeString = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                                    string message = "Afraid for " + power.effectDuration.ToString() + " Seconds!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
 
                                     AgentEffectsMagnitudesAndDurations agentEffects = new AgentEffectsMagnitudesAndDurations();
                                     agentEffects.agent = nearbyAgent;
@@ -366,8 +366,8 @@ namespace ArcaneMagic
                                 }
                                 else
                                 {
-                                    string welcomeString = "Target Resists Fear!";
-                                    InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(1f, 0f, 0f)));
+                                    string message = "Target Resists Fear!";
+                                    InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(1f, 0f, 0f)));
                                 }
                             }
                         }

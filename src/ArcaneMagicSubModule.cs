@@ -164,8 +164,8 @@ namespace ArcaneMagic
                         {
                             affectedAgent.agent.Die(new Blow(), Agent.KillInfo.Invalid);
                         }
-                        string welcomeString = "Fire Damage = " + damage.ToString();
-                        InformationManager.DisplayMessage(new InformationMessage(welcomeString, new TaleWorlds.Library.Color(0f, 1f, 0f)));
+                        string message = "Fire Damage = " + damage.ToString();
+                        InformationManager.DisplayMessage(new InformationMessage(message, new TaleWorlds.Library.Color(0f, 1f, 0f)));
                         affectedAgent.isOnFire = false;
                         AffectedAgentsClass.affectedAgents.Remove(affectedAgent);
                         if(affectedAgent.fireBuffParticleData != null)
