@@ -13,7 +13,7 @@ namespace ArcaneMagic
 	{
 		public class BuffParticleData
 		{
-			public bool shoudPlay;
+			public bool shouldPlay;
 			public MissionTimer playingTimer;
 			public GameEntity parentEntity;
 			public Light light;
@@ -52,7 +52,7 @@ namespace ArcaneMagic
 			}
 			parentEntity = agent.GetWeaponEntityFromEquipmentSlot(wieldedItemIndex);
 			particleData = new BuffParticleData();
-			particleData.shoudPlay = true;
+			particleData.shouldPlay = true;
 			particleData.playingTimer = new MissionTimer(1);
 			Skeleton skeleton = agentVisuals.GetSkeleton();
 			if (particleEffectName != null)
@@ -79,11 +79,11 @@ namespace ArcaneMagic
 			// weapon, so the effects created on parentEntity above travel with it. If the drop
 			// spawns no SpawnedItemEntity script, the agent does not get the item back.
 			agent.DropItem(wieldedItemIndex, WeaponClass.Undefined);
-			SpawnedItemEntity firstScriptOfType = parentEntity.GetFirstScriptOfType<SpawnedItemEntity>();
-			if (firstScriptOfType != null)
+			SpawnedItemEntity spawnedItemEntity = parentEntity.GetFirstScriptOfType<SpawnedItemEntity>();
+			if (spawnedItemEntity != null)
 			{
-				bool flag;
-				agent.OnItemPickup(firstScriptOfType, EquipmentIndex.None, out flag);
+				bool removeItem;
+				agent.OnItemPickup(spawnedItemEntity, EquipmentIndex.None, out removeItem);
 			}
 			particleData.parentEntity = parentEntity;
 			Light pointLight = Light.CreatePointLight(1.5f);

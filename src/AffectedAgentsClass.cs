@@ -39,7 +39,7 @@ namespace ArcaneMagic
         /// Damage per second. The tick multiplies it by fireDurationInSeconds when the fire ends.
         /// </summary>
         public float fireDPS {get; set;}
-        public float damagedDelivered {get; set;}
+        public float damageDelivered {get; set;}
         public float fireDurationInSeconds {get; set;}
         public MissionTime fireStartTime {get; set;}
         public MissionTime fireEndTime {get; set;}
@@ -141,9 +141,9 @@ namespace ArcaneMagic
             Dump(output, "Exception.txt");
         }
 
-        public static void DisplayInGameConsole(string DisplayInGameConsoleInfo, Color color, string value = "")
+        public static void DisplayInGameConsole(string message, Color color, string value = "")
         {
-            string output = ArcaneMagicSubModule.ModName + ": " + DisplayInGameConsoleInfo;
+            string output = ArcaneMagicSubModule.ModName + ": " + message;
 
             // An empty value adds no placeholder.
             if (value != "")
@@ -163,9 +163,9 @@ namespace ArcaneMagic
             DisplayInGameConsole("{=" + ArcaneMagicSubModule.ModName + "_strAddADItem}", itemName);
         }
 
-        public static void DisplayInGameConsole(string DisplayInGameConsoleInfo, string value = "")
+        public static void DisplayInGameConsole(string message, string value = "")
         {
-            string output = ArcaneMagicSubModule.ModName + ": " + DisplayInGameConsoleInfo;
+            string output = ArcaneMagicSubModule.ModName + ": " + message;
 
             if (value != "")
             {
