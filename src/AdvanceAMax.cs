@@ -62,7 +62,7 @@ namespace ArcaneMagic
 				particleData.particles = new ParticleSystem[particleBoneIndexes.Count];
 				// The byte counter wraps at 255, so a list longer than 255 bone indexes never ends
 				// the loop.
-				for (byte b = 0; b < particleBoneIndexes.Count; b = (byte)(b + 1))
+				for (byte b = 0; b < particleBoneIndexes.Count; b++)
 				{
 					MatrixFrame particleFrame = new MatrixFrame(Mat3.Identity, new Vec3(0f, 0f, 0f, -1f));
 					ParticleSystem particleSystem = ParticleSystem.CreateParticleSystemAttachedToEntity(particleEffectName, parentEntity, ref particleFrame);
@@ -70,8 +70,8 @@ namespace ArcaneMagic
 					// null on.
 					if (particleSystem != null)
 					{
-						skeleton.AddComponentToBone(particleBoneIndexes[(int)b], particleSystem);
-						particleData.particles[(int)b] = particleSystem;
+						skeleton.AddComponentToBone(particleBoneIndexes[b], particleSystem);
+						particleData.particles[b] = particleSystem;
 					}
 				}
 			}

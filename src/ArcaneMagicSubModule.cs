@@ -118,7 +118,7 @@ namespace ArcaneMagic
                         // Particles are created once per entry and kept until that effect ends.
                         if(affectedAgent.charmedBuffParticleData == null)
                         {
-                            ParticleEffects.BuffParticleData charmedBuffParticleData = new ParticleEffects.BuffParticleData();
+                            ParticleEffects.BuffParticleData charmedBuffParticleData;
                             ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out charmedBuffParticleData, "psys_bug_fly_1",  skillBuffsToList);
                             affectedAgent.charmedBuffParticleData = charmedBuffParticleData;
                         }
@@ -148,7 +148,7 @@ namespace ArcaneMagic
                     {
                         if(affectedAgent.fireBuffParticleData == null)
                         {
-                            ParticleEffects.BuffParticleData fireBuffParticleData = new ParticleEffects.BuffParticleData();
+                            ParticleEffects.BuffParticleData fireBuffParticleData;
                             ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out fireBuffParticleData, "psys_campfire", skillBuffsToList);
                             affectedAgent.fireBuffParticleData = fireBuffParticleData;
                         }
@@ -181,7 +181,7 @@ namespace ArcaneMagic
                     {
                         if(affectedAgent.webbedBuffParticleData == null)
                         {
-                            ParticleEffects.BuffParticleData webbedBuffParticleData = new ParticleEffects.BuffParticleData();
+                            ParticleEffects.BuffParticleData webbedBuffParticleData;
                             ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out webbedBuffParticleData, "psys_game_missile_trail", skillBuffsToList);
                             affectedAgent.webbedBuffParticleData = webbedBuffParticleData;
                         }
@@ -206,7 +206,7 @@ namespace ArcaneMagic
                     {
                         if(affectedAgent.slowedBuffParticleData == null)
                         {
-                            ParticleEffects.BuffParticleData slowedBuffParticleData = new ParticleEffects.BuffParticleData();
+                            ParticleEffects.BuffParticleData slowedBuffParticleData;
                             ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out slowedBuffParticleData, "psys_game_missile_trail", skillBuffsToList);
                             affectedAgent.slowedBuffParticleData = slowedBuffParticleData;
                         }
@@ -232,7 +232,7 @@ namespace ArcaneMagic
                         affectedAgent.agent.Retreat();
                         if(affectedAgent.fearBuffParticleData == null)
                         {
-                            ParticleEffects.BuffParticleData fearBuffParticleData = new ParticleEffects.BuffParticleData();
+                            ParticleEffects.BuffParticleData fearBuffParticleData;
                             ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out fearBuffParticleData, "psys_game_water_splash_2", skillBuffsToList);
                             affectedAgent.fearBuffParticleData = fearBuffParticleData;
                         }
