@@ -150,22 +150,13 @@ namespace ArcaneMagic
 					var item = new PowerSettings();
 					var id = xelement.Attribute("id").Value;
 					item.id = id;
-					var power = xelement.Attribute("power").Value;
-					item.power = power;
-					var effectMagnitude = xelement.Attribute("effectMagnitude").Value;
+					item.power = xelement.Attribute("power").Value;
 					// InvariantCulture keeps "0.5" readable on systems whose locale uses a comma
 					// decimal separator.
-					var effectMagnitudeFloat = float.Parse(effectMagnitude, CultureInfo.InvariantCulture);
-					item.effectMagnitude = effectMagnitudeFloat;
-					var effectDuration = xelement.Attribute("effectDuration").Value;
-					var effectDurationFloat = float.Parse(effectDuration, CultureInfo.InvariantCulture);
-					item.effectDuration = effectDurationFloat;
-					var effectRadius = xelement.Attribute("effectRadius").Value;
-					var effectRadiusFloat = float.Parse(effectRadius, CultureInfo.InvariantCulture);
-					item.effectRadius = effectRadiusFloat;
-					var baseChanceOfApplication = xelement.Attribute("baseChanceOfApplication").Value;
-					var baseChanceOfApplicationFloat = float.Parse(baseChanceOfApplication, CultureInfo.InvariantCulture);
-					item.baseChanceOfApplication = baseChanceOfApplicationFloat;
+					item.effectMagnitude = float.Parse(xelement.Attribute("effectMagnitude").Value, CultureInfo.InvariantCulture);
+					item.effectDuration = float.Parse(xelement.Attribute("effectDuration").Value, CultureInfo.InvariantCulture);
+					item.effectRadius = float.Parse(xelement.Attribute("effectRadius").Value, CultureInfo.InvariantCulture);
+					item.baseChanceOfApplication = float.Parse(xelement.Attribute("baseChanceOfApplication").Value, CultureInfo.InvariantCulture);
 
 					// Entries that share an id are grouped under one key. A HashSet drops
 					// duplicates only if PowerSettings defines equality, and otherwise every
