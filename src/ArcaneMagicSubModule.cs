@@ -103,7 +103,7 @@ namespace ArcaneMagic
             }
             // The same list goes to every particle effect created below. It is rebuilt on each
             // tick.
-            List<int> skillBuffsToList = new List<int>{1, 3, 5, 7, 11, 12, 13, 19, 26};
+            List<int> particleBoneIndexes = new List<int>{1, 3, 5, 7, 11, 12, 13, 19, 26};
             // Walks backward so that removing the current entry never shifts entries still to be
             // visited. Newer entries are handled first, so when two entries set a speed limit on
             // one agent, the older entry makes the last call in that tick.
@@ -119,7 +119,7 @@ namespace ArcaneMagic
                         if(affectedAgent.charmedBuffParticleData == null)
                         {
                             ParticleEffects.BuffParticleData charmedBuffParticleData;
-                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out charmedBuffParticleData, "psys_bug_fly_1",  skillBuffsToList);
+                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out charmedBuffParticleData, "psys_bug_fly_1",  particleBoneIndexes);
                             affectedAgent.charmedBuffParticleData = charmedBuffParticleData;
                         }
                         // The team is reassigned on every tick while the agent is charmed, not
@@ -149,7 +149,7 @@ namespace ArcaneMagic
                         if(affectedAgent.fireBuffParticleData == null)
                         {
                             ParticleEffects.BuffParticleData fireBuffParticleData;
-                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out fireBuffParticleData, "psys_campfire", skillBuffsToList);
+                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out fireBuffParticleData, "psys_campfire", particleBoneIndexes);
                             affectedAgent.fireBuffParticleData = fireBuffParticleData;
                         }
                     }
@@ -182,7 +182,7 @@ namespace ArcaneMagic
                         if(affectedAgent.webbedBuffParticleData == null)
                         {
                             ParticleEffects.BuffParticleData webbedBuffParticleData;
-                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out webbedBuffParticleData, "psys_game_missile_trail", skillBuffsToList);
+                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out webbedBuffParticleData, "psys_game_missile_trail", particleBoneIndexes);
                             affectedAgent.webbedBuffParticleData = webbedBuffParticleData;
                         }
                         // A near-zero limit, reapplied on each tick, holds the agent in place.
@@ -207,7 +207,7 @@ namespace ArcaneMagic
                         if(affectedAgent.slowedBuffParticleData == null)
                         {
                             ParticleEffects.BuffParticleData slowedBuffParticleData;
-                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out slowedBuffParticleData, "psys_game_missile_trail", skillBuffsToList);
+                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out slowedBuffParticleData, "psys_game_missile_trail", particleBoneIndexes);
                             affectedAgent.slowedBuffParticleData = slowedBuffParticleData;
                         }
                         affectedAgent.agent.SetMaximumSpeedLimit(affectedAgent.slowedToMultiplier, false);
@@ -233,7 +233,7 @@ namespace ArcaneMagic
                         if(affectedAgent.fearBuffParticleData == null)
                         {
                             ParticleEffects.BuffParticleData fearBuffParticleData;
-                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out fearBuffParticleData, "psys_game_water_splash_2", skillBuffsToList);
+                            ParticleEffects.CreateBuffParticleEffect(affectedAgent.agent, out fearBuffParticleData, "psys_game_water_splash_2", particleBoneIndexes);
                             affectedAgent.fearBuffParticleData = fearBuffParticleData;
                         }
                     }
